@@ -207,6 +207,11 @@ namespace telrevia {
 
 
 
+		public string sGetLastError()
+		{
+			return ((nNUMERR)m_nLastError).ToString() + " " + m_sLastErrorMessage;
+		}
+
 		private void _SetLastError(nNUMERR nNumErr)
 		{
 			m_nLastError = (int)nNumErr;

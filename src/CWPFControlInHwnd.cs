@@ -139,7 +139,7 @@ namespace telrevia {
 
 			XASSERT(m_clHostedPage != null);
 
-			return m_clHostedPage.bAjouteEvenement(sNomChamp, sNomEvent);
+			return _bResultatPage(m_clHostedPage.bAjouteEvenement(sNomChamp, sNomEvent));
 		}
 
 		public bool bSetProp(string sNomChamp, string sNomProp, object Valeur)
@@ -152,7 +152,7 @@ namespace telrevia {
 
 			try
 			{
-				return m_clHostedPage.bSetPropriete(sNomChamp, sNomProp, Valeur);
+				return _bResultatPage(m_clHostedPage.bSetPropriete(sNomChamp, sNomProp, Valeur));
 			}
 			catch (Exception e)
 			{
@@ -208,7 +208,7 @@ namespace telrevia {
 
 			XASSERT(m_clHostedPage != null);
 
-			bool bResult = m_clHostedPage.bAppelMethode(sNomChamp, sNomMethode, m_clTabParametres);
+			bool bResult = _bResultatPage(m_clHostedPage.bAppelMethode(sNomChamp, sNomMethode, m_clTabParametres));
 
 			m_clTabParametres = null;
 
@@ -229,6 +229,14 @@ namespace telrevia {
 				return false;
 			}
 			return true;
+		}
+
+		// l'erreur d'un appel de la page qui a échoué est rendue par sGetLastError
+		private bool _bResultatPage(bool bResultat)
+		{
+			if (!bResultat)
+				m_czLastError = m_clHostedPage.sGetLastError();
+			return bResultat;
 		}
 
 		private void _RAZError()

@@ -146,7 +146,7 @@ namespace telrevia {
 		private void WindowLoaded(object sender, System.Windows.RoutedEventArgs e) {
 			this.__Init();
 			System.Windows.Controls.Canvas Canv = this.Parent as System.Windows.Controls.Canvas;
-			CHostPage p = Canv.Parent as CHostPage;
+			CHostPage p = (Canv != null) ? Canv.Parent as CHostPage : this.Parent as CHostPage; // bSetCaroussel : directement dans la page
 			this.m_clChampListe3D.m_clMainPage = p;
 			this.m_clChampListe3D.m_clLibelleSurvol = this.m_clLibelle;
 		}

@@ -914,40 +914,14 @@ namespace telrevia
 		/// <returns></returns>
 		protected FrameworkElement _clFindViewport3D(Visual clParent)
 		{
-			XASSERT(clParent != null);
-			int nCouunt = VisualTreeHelper.GetChildrenCount(clParent);
-			for (int i = 0; i < nCouunt; i++)
-			{
-				var objVisual = VisualTreeHelper.GetChild(clParent, i) as Visual;
-				if ((objVisual is FrameworkElement) && (objVisual is Viewport3D))
-				{
-					return (objVisual as FrameworkElement);
-				}
-				var viewPort3d = _clFindViewport3D(objVisual);
-				if (viewPort3d != null)
-				{
-					return viewPort3d;
-				}
-			}
-			return null;
+			return CWDXamlUtil.clFindViewport3D(clParent);
 		}
 		#endregion
 
 		#region Gestion "Buffer as image"
 		public BitmapImage clGetImageFromWDBuffer(IntPtr pBuffer, long nSize)
 		{
-			byte[] pData = new byte[nSize];
-			Marshal.Copy(pBuffer, pData, 0, (int)nSize);
-			MemoryStream ms = new MemoryStream(pData);
-			unsafe
-			{
-				var pDataUns = (byte*)pBuffer;
-				BitmapImage bmImage = new BitmapImage(); // la variable à retourner
-				bmImage.BeginInit();
-				bmImage.StreamSource = ms;
-				bmImage.EndInit();
-				return bmImage;
-			}
+			return CWDXamlUtil.clGetImageFromWDBuffer(pBuffer, nSize);
 		}
 		public System.Windows.Media.Imaging.BitmapSource clGetImageSourceFromHBitmap(IntPtr hBitmap, int nLargeur, int nHauteur)
 		{

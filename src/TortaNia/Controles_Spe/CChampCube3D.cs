@@ -156,7 +156,7 @@ namespace telrevia {
       MaterialGroup clMaterialGroup = new MaterialGroup();
       clMaterialGroup.Children.Add(new DiffuseMaterial(clBrush));
 
-      GeometryModel3D clGeometryModel3D = (GeometryModel3D)m_clItemGroup.Children[0];
+      GeometryModel3D clGeometryModel3D = (GeometryModel3D)m_clItemGroup.Children[nIndice];
 
       clGeometryModel3D.Material = clMaterialGroup;
 
