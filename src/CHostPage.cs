@@ -138,7 +138,16 @@ namespace telrevia {
 				return false;
 			}
 			Type clType = clChampDef.GetType();
-			MethodInfo clMethodeInfo = clType.GetMethod(sNomMethode);
+			MethodInfo clMethodeInfo;
+			try
+			{
+				clMethodeInfo = clType.GetMethod(sNomMethode);
+			}
+			catch (AmbiguousMatchException)
+			{
+				// plusieurs surcharges : on prend celle qui correspond aux paramètres empilés
+				clMethodeInfo = clType.GetMethod(sNomMethode, Type.GetTypeArray(TabParametres ?? new object[0]));
+			}
 			if (clMethodeInfo == null)
 			{
 				_SetLastError(nNUMERR.METHODENONTROUVE);

@@ -115,6 +115,7 @@ namespace telrevia {
 			}
 			if (m_clHwndSource != null)
 			{
+				m_clHwndSource.Dispose();
 				m_clHwndSource = null;
 			}
 			m_bCree = false;

@@ -204,7 +204,8 @@ namespace telrevia
 			set
 			{
 				m_dForceZoom = value; // si strictement positif, force le zoom
-				dZoom = m_dForceZoom;
+				if (m_dForceZoom > 0)
+					dZoom = m_dForceZoom;
 			}
 		}
 		public double dGetRayon()
@@ -462,7 +463,7 @@ namespace telrevia
 				{
 					iDelta = (int)(clPos.X - m_clPosSouriClic.X);
 				}
-				double dTargetAngle = m_dAngleClic + iDelta * 360.0 / this.Height;
+				double dTargetAngle = m_dAngleClic + iDelta * 360.0 / (m_bVertical ? this.ActualHeight : this.ActualWidth);
 				int iDuration = 0;
 				_RotateModel(dirrect, dTargetAngle, iDuration);
 				return;
@@ -743,8 +744,8 @@ namespace telrevia
 		}
 		protected bool _bElem3DToucheLeBordAtAngleCourant()
 		{
-			int longueur = (int)this.Width - 1;
-			int hauteur = (int)this.Height - 1;
+			int longueur = (int)this.ActualWidth - 1;
+			int hauteur = (int)this.ActualHeight - 1;
 			int nStep = 10;
 			for (var ix = 0; ix < longueur; ix += nStep)
 			{
@@ -801,7 +802,7 @@ namespace telrevia
 			{
 				return; // bloque trop gros
 			}
-			if (m_dForceZoom != 0)
+			if (m_dForceZoom > 0)
 			{
 				dZoom = m_dForceZoom;
 				return;

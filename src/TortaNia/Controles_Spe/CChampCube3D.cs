@@ -55,7 +55,9 @@ namespace telrevia {
       get { return this.m_sNomImage; }
       set {
         this.m_sNomImage = value;
-        bSetImage(this.m_sNomImage, 0);
+        if (IsInitialized) { // sinon l'image est posée par _OnInitialized, une fois les modèles créés
+          bSetImage(this.m_sNomImage, 0);
+        }
 
       }
     }
@@ -172,6 +174,9 @@ namespace telrevia {
     //----------------------------------------------------------------------------------------------
     protected void _OnInitialized(object sender, EventArgs e) {
       _InitModels();
+      if (m_sNomImage != null) {
+        bSetImage(m_sNomImage, 0);
+      }
     }
     //----------------------------------------------------------------------------------------------
     public void _InitViewPort3D() {
