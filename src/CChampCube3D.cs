@@ -229,10 +229,10 @@ namespace telrevia {
 
       //-------------------------------------------
 
-      Vector3D clAxisYouyou = _clGetAxeSecondaire();
+      Vector3D clAxisSecondaire = _clGetAxeSecondaire();
 
       m_clGroupRotateTransform2 = new RotateTransform3D(
-        new AxisAngleRotation3D(clAxisYouyou, 0),
+        new AxisAngleRotation3D(clAxisSecondaire, 0),
         new Point3D(0, 0, 0)
         );
 
@@ -374,16 +374,16 @@ namespace telrevia {
     //------------------------------------------------------------------------------------------
     private Model3DGroup __clGetMain3DGroup() {
 
-      Model3DGroup pvisualbrushReadyToBeSet;
+      Model3DGroup clMeshDuCube3D;
       try {
         // Possibilité de récupérer une ressource comme ça !!!
-        pvisualbrushReadyToBeSet = this.FindResource("MeshDuCube3D") as Model3DGroup;
+        clMeshDuCube3D = this.FindResource("MeshDuCube3D") as Model3DGroup;
 
       } catch (Exception e) {
         XASSERTC(false, e.Message.ToString());
         return null;
       }
-      return pvisualbrushReadyToBeSet.Clone();
+      return clMeshDuCube3D.Clone();
     }
 
     //------------------------------------------------------------------------------------------

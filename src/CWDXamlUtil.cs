@@ -21,8 +21,8 @@ namespace telrevia
 		public static FrameworkElement clFindViewport3D(Visual clParent)
 		{
 			XASSERT(clParent != null);
-			int nCouunt = VisualTreeHelper.GetChildrenCount(clParent);
-			for (int i = 0; i < nCouunt; i++)
+			int nCount = VisualTreeHelper.GetChildrenCount(clParent);
+			for (int i = 0; i < nCount; i++)
 			{
 				var objVisual = VisualTreeHelper.GetChild(clParent, i) as Visual;
 				if ((objVisual is FrameworkElement) && (objVisual is Viewport3D))

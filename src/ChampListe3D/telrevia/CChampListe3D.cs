@@ -57,8 +57,8 @@ namespace telrevia
 
 		public TextBlock m_clLibelleSurvol; // Une textblock qui doit être mis à jour quand on passe souris le dessus
 
-		private CWDListBox3DItem m_ciHitTest;
-		private double m_ciHitTestDistance;
+		private CWDListBox3DItem m_clHitTest;
+		private double m_dHitTestDistance;
 		private int m_nHitTestIndice;
 
 		public CChampListe3D()
@@ -131,7 +131,7 @@ namespace telrevia
 				for (var i = 0; i < Items.Count; i++)
 				{
 					CWDListBox3DItem item = (CWDListBox3DItem)Items[i];
-					item.SetOpacicte(m_dOpaciteNonSel);
+					item.SetOpacite(m_dOpaciteNonSel);
 				}
 			}
 		}
@@ -143,10 +143,10 @@ namespace telrevia
 				double dOld = m_dAngleObservateur;
 				m_dAngleObservateur = value;
 				((AxisAngleRotation3D)m_clGroupRotateTransformY2.Rotation).Angle = m_dAngleObservateur;
-				Boolean bRebuild_faux = false;
-				if (Math.Abs(dOld - m_dAngleObservateur) > 20) bRebuild_faux = true;
+				Boolean bAutoZoom = false;
+				if (Math.Abs(dOld - m_dAngleObservateur) > 20) bAutoZoom = true;
 				// Les zooms peuvent être calculés en fonction du aangle d'observation
-				if (bRebuild_faux)
+				if (bAutoZoom)
 				{
 					_AutoZoom();
 				}
@@ -293,8 +293,8 @@ namespace telrevia
 		public int nFindElementFromPosXY(Point clPoint)
 		{
 			// pour la recherche
-			m_ciHitTest = null;
-			m_ciHitTestDistance = 9999999;
+			m_clHitTest = null;
+			m_dHitTestDistance = 9999999;
 			m_nHitTestIndice = -1;
 			VisualTreeHelper.HitTest(m_clMainViewport3D, null, nHTResultCallBack, new PointHitTestParameters(clPoint));
 			return m_nHitTestIndice;
@@ -306,11 +306,11 @@ namespace telrevia
 			for (var iIndex = 0; iIndex < Items.Count; iIndex++)
 			{
 				CWDListBox3DItem clItem = (CWDListBox3DItem)Items[iIndex];
-				if ((clItem.clItemGroup.Children.Contains(hit)) && (result3d.DistanceToRayOrigin < m_ciHitTestDistance))
+				if ((clItem.clItemGroup.Children.Contains(hit)) && (result3d.DistanceToRayOrigin < m_dHitTestDistance))
 				{
 					// test marche pas avec objet Unrevealed !!!!!
-					m_ciHitTest = clItem;
-					m_ciHitTestDistance = result3d.DistanceToRayOrigin;
+					m_clHitTest = clItem;
+					m_dHitTestDistance = result3d.DistanceToRayOrigin;
 					m_nHitTestIndice = iIndex;
 				}
 			}
@@ -426,12 +426,12 @@ namespace telrevia
 				_RotateModel(d0, dCurrentDest + dTargetAngle, nDuration);
 			}
 		}
-		public void onMouseEnter(object clSender, System.Windows.Input.MouseEventArgs clWheelEventArg)
+		public void onMouseEnter(object clSender, System.Windows.Input.MouseEventArgs clMouseEventArg)
 		{
 			if (m_bInSelectionParClic) { return; }
 			_StopAnimation();
 		}
-		public void onMouseLeave(object clSender, System.Windows.Input.MouseEventArgs clWheelEventArg)
+		public void onMouseLeave(object clSender, System.Windows.Input.MouseEventArgs clMouseEventArg)
 		{
 			if (m_bInSelectionParClic) { return; }
 			if (m_bRotationAutomatique)
@@ -457,7 +457,7 @@ namespace telrevia
 			if (clMouseEventArg.LeftButton == MouseButtonState.Pressed)
 			{
 				Point clPos2 = m_clPosSouriClic;
-				double dirrect = _dCurrentRotationAngle();
+				double dAngleCourant = _dCurrentRotationAngle();
 				var iDelta = (int)(clPos.Y - m_clPosSouriClic.Y);
 				if (!m_bVertical)
 				{
@@ -465,7 +465,7 @@ namespace telrevia
 				}
 				double dTargetAngle = m_dAngleClic + iDelta * 360.0 / (m_bVertical ? this.ActualHeight : this.ActualWidth);
 				int iDuration = 0;
-				_RotateModel(dirrect, dTargetAngle, iDuration);
+				_RotateModel(dAngleCourant, dTargetAngle, iDuration);
 				return;
 			}
 			else
@@ -487,7 +487,7 @@ namespace telrevia
 		}
 		public void RotateToElement(int nNumItem)
 		{
-			double dirrect = _dCurrentRotationAngle();
+			double dAngleCourant = _dCurrentRotationAngle();
 			int nCount = nListeOccurrence();
 			if (nCount == 0)
 			{
@@ -500,17 +500,17 @@ namespace telrevia
 				dTargetAngle = dTargetAngle + 360;
 			}
 			//on double le tour pour aller vers angle la plus petite
-			if (dirrect > (dTargetAngle + 180))
+			if (dAngleCourant > (dTargetAngle + 180))
 			{
 				dTargetAngle = dTargetAngle + 360;
 			}
-			if (dirrect < (dTargetAngle - 180))
+			if (dAngleCourant < (dTargetAngle - 180))
 			{
 				dTargetAngle = dTargetAngle - 360;
 			}
 			m_bRotationAutomatique = false; // sinon va relancer l'animation suite ou update ?
 			int nDuration = 400; // en millisecondes
-			_RotateModel(dirrect, dTargetAngle, nDuration);
+			_RotateModel(dAngleCourant, dTargetAngle, nDuration);
 		}
 
 		public Model3DGroup clFindModel3DGroup()
@@ -539,7 +539,7 @@ namespace telrevia
 			return ((AxisAngleRotation3D)m_clGroupRotateTransformY.Rotation).Angle;
 		}
 
-		protected void _RotateModel(double dStartAngle, double dEndAngle, int dDuration)
+		protected void _RotateModel(double dStartAngle, double dEndAngle, int nDuration)
 		{
 			if (m_clAnimationClock == null)
 			{
@@ -559,7 +559,7 @@ namespace telrevia
 			m_clAnim.From = dStartAngle;
 			m_clAnim.To = dEndAngle;
 			m_clAnim.BeginTime = null;
-			m_clAnim.Duration = new System.TimeSpan(0, 0, 0, 0, dDuration);
+			m_clAnim.Duration = new System.TimeSpan(0, 0, 0, 0, nDuration);
 			// Quelle que soit la façon dont on rajoute des paliers de rotation, cela ne change pas !
 			m_clAnimationClock = m_clAnim.CreateClock();
 			m_clRotation3DUnusedPourAnim = new AxisAngleRotation3D();
@@ -594,9 +594,9 @@ namespace telrevia
 			for (var i = 0; i < Items.Count; i++)
 			{
 				var clItem = (Items[i] as CWDListBox3DItem);
-				var daa = clItem.m_dAngleY;
+				var dAngleItem = clItem.m_dAngleY;
 				// Picture must rotate 'back' relative to the real rotation !
-				double d2 = -daa - _dCurrentRotationAngle();
+				double d2 = -dAngleItem - _dCurrentRotationAngle();
 				RotateTransform3D clGroupRotateTransformMine = clItem.m_clGroupRotate2;
 				if (clGroupRotateTransformMine != null)
 				{
@@ -639,8 +639,8 @@ namespace telrevia
 		{
 			XASSERT(!m_bInSelectionParClic);
 			var dCurrentRot = _dCurrentRotationAngle();
-			double objNewDest = dCurrentRot + m_dAngleParPas;
-			_RotateModel(dCurrentRot, objNewDest, m_nDureeDuPas);
+			double dNewDest = dCurrentRot + m_dAngleParPas;
+			_RotateModel(dCurrentRot, dNewDest, m_nDureeDuPas);
 		}
 		protected void _StopAnimation()
 		{
@@ -723,8 +723,8 @@ namespace telrevia
 		#region Auto zoom
 		protected bool _bElem3DToucheLeBord()
 		{
-			var clMyScale = m_clGroupRotateTransformY.Rotation as AxisAngleRotation3D;
-			var dOld = clMyScale.Angle;
+			var clRotation = m_clGroupRotateTransformY.Rotation as AxisAngleRotation3D;
+			var dOld = clRotation.Angle;
 			double dPasPix = 5;
 			if (nListeOccurrence() > 10)
 			{
@@ -732,14 +732,14 @@ namespace telrevia
 			}
 			for (double j = 0.0; j < 90; j = j + dPasPix)
 			{
-				clMyScale.Angle = j;
+				clRotation.Angle = j;
 				if (_bElem3DToucheLeBordAtAngleCourant())
 				{
-					clMyScale.Angle = dOld;
+					clRotation.Angle = dOld;
 					return true; // au bord, il faut arrêter le zoom au dernier
 				}
 			}
-			clMyScale.Angle = dOld;
+			clRotation.Angle = dOld;
 			return false;
 		}
 		protected bool _bElem3DToucheLeBordAtAngleCourant()
@@ -892,9 +892,9 @@ namespace telrevia
 		protected Vector3D _clGetTranslationOffsetForCarouselAngle(double dAngle)
 		{
 			// plus proche de l'observateur : prévisualisation la plus grande
-			double drada = 2 * Math.PI * dAngle / 360;
-			double xx = dGetRayon() * Math.Cos(drada);
-			double yy = dGetRayon() * Math.Sin(drada);
+			double dAngleRadian = 2 * Math.PI * dAngle / 360;
+			double xx = dGetRayon() * Math.Cos(dAngleRadian);
+			double yy = dGetRayon() * Math.Sin(dAngleRadian);
 			if (m_bModeMoulin)
 			{
 				return new Vector3D(xx, yy, 0);

@@ -98,7 +98,7 @@ namespace telrevia
 			return true;
 		}
 
-		public void SetOpacicte(double dOpacite)
+		public void SetOpacite(double dOpacite)
 		{
 			m_dOpacite = dOpacite;
 			_MetAJourAspect();
