@@ -181,7 +181,7 @@ namespace telrevia {
     //----------------------------------------------------------------------------------------------
     public void _InitViewPort3D() {
 
-      FrameworkElement clRootElement = this as FrameworkElement;
+      FrameworkElement clRootElement = this;
       XASSERT(clRootElement != null);
 
       FrameworkElement pclViewportready = CWDXamlUtil.clFindViewport3D(clRootElement);
@@ -361,10 +361,6 @@ namespace telrevia {
 
       AxisAngleRotation3D axisAngleRotation = m_clGroupRotateTransformY.Rotation as AxisAngleRotation3D;
       AxisAngleRotation3D axisAngleRotation2 = m_clGroupRotateTransform2.Rotation as AxisAngleRotation3D;
-
-      double X = (double)clClock.CurrentProgress;
-      double S = (double)m_clAnim.From;
-      double E = (double)m_clAnim.To;
 
       axisAngleRotation.Angle = m_clRotation3DUnusedPourAnim.Angle;
       axisAngleRotation2.Angle = -m_clRotation3DUnusedPourAnim.Angle / m_nDifferentielDeVitesse;

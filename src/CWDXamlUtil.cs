@@ -44,15 +44,11 @@ namespace telrevia
 			byte[] pData = new byte[nSize];
 			Marshal.Copy(pBuffer, pData, 0, (int)nSize);
 			MemoryStream ms = new MemoryStream(pData);
-			unsafe
-			{
-				var pDataUns = (byte*)pBuffer;
-				BitmapImage bmImage = new BitmapImage(); // la variable à retourner
-				bmImage.BeginInit();
-				bmImage.StreamSource = ms;
-				bmImage.EndInit();
-				return bmImage;
-			}
+			BitmapImage bmImage = new BitmapImage(); // la variable à retourner
+			bmImage.BeginInit();
+			bmImage.StreamSource = ms;
+			bmImage.EndInit();
+			return bmImage;
 		}
 		#endregion
 

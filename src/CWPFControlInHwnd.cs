@@ -69,7 +69,7 @@ namespace telrevia {
 					return false;
 
 				// change la page
-				m_clHostedPage.ChangeFils(elt as UIElement);
+				m_clHostedPage.ChangeFils(elt);
 			}
 			catch (XamlParseException e)
 			{
@@ -96,7 +96,7 @@ namespace telrevia {
 			try
 				{
 					WDCaroussel clWDCaroussel = new WDCaroussel();
-					m_clHostedPage.ChangeFils(clWDCaroussel as UIElement);
+					m_clHostedPage.ChangeFils(clWDCaroussel);
 				}
 				catch (Exception e)
 				{
@@ -221,7 +221,7 @@ namespace telrevia {
 
 			try
 			{
-				var loadedAssembly = System.Reflection.Assembly.LoadFile(sNomAssembly);
+				System.Reflection.Assembly.LoadFile(sNomAssembly);
 			}
 			catch (Exception e)
 			{

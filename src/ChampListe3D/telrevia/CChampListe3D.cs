@@ -175,8 +175,7 @@ namespace telrevia
 			get { return m_nDureeDuPas * (360 / (int)m_dAngleParPas); }
 			set
 			{
-				int nValue = value;
-				m_nDureeDuPas = (int)(nValue * m_dAngleParPas / (360));
+				m_nDureeDuPas = (int)(value * m_dAngleParPas / (360));
 				if (m_nDureeDuPas <= 0) { m_nDureeDuPas = 10; } // question de sécurité
 				_StopAnimation();
 				InitRotationAuto();
@@ -387,7 +386,6 @@ namespace telrevia
 		{
 			if (m_bInSelectionParClic) { return; }
 			Point ptPos = clEventArg.GetPosition(this);
-			Point clPos2 = m_clPosSouriClic;
 			int nItemId;
 			int nTolerence = 6; // Pixels
 			Rect rcTolerance = new System.Windows.Rect(m_clPosSouriClic.X - nTolerence, m_clPosSouriClic.Y - nTolerence, nTolerence * 2, nTolerence * 2);
@@ -456,7 +454,6 @@ namespace telrevia
 			Point clPos = clMouseEventArg.GetPosition(this);
 			if (clMouseEventArg.LeftButton == MouseButtonState.Pressed)
 			{
-				Point clPos2 = m_clPosSouriClic;
 				double dAngleCourant = _dCurrentRotationAngle();
 				var iDelta = (int)(clPos.Y - m_clPosSouriClic.Y);
 				if (!m_bVertical)
@@ -470,7 +467,6 @@ namespace telrevia
 			}
 			else
 			{
-				Point clPos2 = m_clPosSouriClic;
 				if (m_clLibelleSurvol != null)
 				{
 					int nItemId = nFindElementFromPosXY(clPos);
@@ -585,9 +581,6 @@ namespace telrevia
 				return;
 			}
 			AxisAngleRotation3D objRotY = m_clGroupRotateTransformY.Rotation as AxisAngleRotation3D;
-			double dStep = (double)clock2.CurrentProgress;
-			double dFrom = (double)m_clAnim.From;
-			double dTo = -(double)m_clAnim.To;
 			objRotY.Angle = m_clRotation3DUnusedPourAnim.Angle; // recopie valeur interpolée par framwork D3
 			TrieObjet3DParDistance(); // sort à chaque étape de l'anim, probablement des optim !
 			if (!m_bItemFaceUser) { return; }
@@ -859,7 +852,7 @@ namespace telrevia
 			AmbientLight clAmbientLight = new AmbientLight(Colors.White);
 			Vector3D clDirectionLight1 = new Vector3D(1, 1, -1);
 			DirectionalLight clLight1 = new DirectionalLight(Colors.White, clDirectionLight1);
-			m_clModelLights.Transform = (Transform3D)myTranformGroup.Clone();
+			m_clModelLights.Transform = myTranformGroup.Clone();
 			m_clModelLights.Children.Add(clAmbientLight);
 			m_clModelLights.Children.Add(clLight1);
 			m_clMainGroup.Children.Add(m_clModelLights);
