@@ -66,7 +66,7 @@ namespace telrevia
 			Initialized += _OnInitialized;
 			Loaded += _OnLoaded;
 		}
-		#region "propriété 5 à definir"
+		#region "Propriétés à définir"
 		public int nValeur // /! Le nom n'a pas d'importance !!
 		{
 			get { return m_nNumSelectedItem; }
