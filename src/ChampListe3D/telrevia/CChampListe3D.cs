@@ -572,11 +572,11 @@ namespace telrevia
 			}
 			XASSERT(sender != null);
 			if (sender == null) { return; }
-			Clock clock2 = sender as Clock;
-			XASSERT(clock2 != null);
-			if (clock2 != m_clAnimationClock) { return; } // clock périmée !
-			XASSERT(clock2 == m_clAnimationClock, "Clock Différentes !");
-			if (clock2 == null)
+			Clock clClock = sender as Clock;
+			XASSERT(clClock != null);
+			if (clClock != m_clAnimationClock) { return; } // clock périmée !
+			XASSERT(clClock == m_clAnimationClock, "Clock Différentes !");
+			if (clClock == null)
 			{
 				return;
 			}
@@ -602,18 +602,18 @@ namespace telrevia
 		{
 			XASSERT(sender != null);
 			if (sender == null) { return; }
-			Clock clock2 = sender as Clock;
-			XASSERT(clock2 != null);
-			if (clock2 != m_clAnimationClock) { return; } // clock périmée !
-			XASSERT(clock2 == m_clAnimationClock);
-			if (clock2 == null)
+			Clock clClock = sender as Clock;
+			XASSERT(clClock != null);
+			if (clClock != m_clAnimationClock) { return; } // clock périmée !
+			XASSERT(clClock == m_clAnimationClock);
+			if (clClock == null)
 			{
 				return;
 			}
 			// Desactive Esconde message événement !
-			clock2.Completed -= _OnRotateEnded;
-			clock2.CurrentTimeInvalidated -= _OnStepAnimation;
-			clock2 = null;
+			clClock.Completed -= _OnRotateEnded;
+			clClock.CurrentTimeInvalidated -= _OnStepAnimation;
+			clClock = null;
 			if (m_bInSelectionParClic)
 			{
 				m_bInSelectionParClic = false;
